@@ -1,3 +1,4 @@
+using System.IO;
 using Ralveto.Imaging;
 using Ralveto.Media.Video_Base;
 
@@ -15,7 +16,7 @@ namespace Ralveto.Media.AwVideo
 		{
 			// GetImage returns null for an empty or unreadable source, so this line throws in that
 			// case.
-			aviVideo = new AVI.AviVideo(awvideo.FileName,
+			aviVideo = new AVI.AviVideo(Path.ChangeExtension(awvideo.FileName, EXT),
 				awvideo.GetImage(0).Width,
 				awvideo.GetImage(0).Height,
 				fps);

@@ -9,6 +9,16 @@ namespace Ralveto.Media.Video_Base
 	public abstract partial class RealTimeVideo : VideoMonitor
 	{
 		/// <summary>
+		/// The frame size is the provider's, known before any frame arrives.
+		/// </summary>
+		protected RealTimeVideo(string fileName, ICameraDataProvider provider, int sensorId, bool continuousRecording = true)
+			: base(fileName, sensorId, continuousRecording)
+		{
+			Provider = provider;
+			Width = provider.Width;
+			Height = provider.Height;
+		}
+		/// <summary>
 		/// Passes sensor 0 as the sensor id.
 		/// </summary>
 		protected RealTimeVideo(string fileName, ICameraDataProvider _provider, bool continuousRecording = true)

@@ -18,6 +18,7 @@ namespace Ralveto.Media.Video_Base
 		{
 			SensorId = 0;
 			ContinuousRecording = continuousRecording;
+			StartTime = DateTime.Now;
 		}
 
 		protected VideoMonitor(string filename, int senId, bool continuousRecording = true)
@@ -45,9 +46,7 @@ namespace Ralveto.Media.Video_Base
 					EndRecording();
 					ProcessFilename();
 					StartVideo();
-					// Set to -1 so the increment below makes the current frame number 0 in the new
-					// file.
-					FrameCount = -1;
+					FrameCount = 0;
 				}
 				else
 				{

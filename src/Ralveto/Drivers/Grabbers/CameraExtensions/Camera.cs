@@ -90,12 +90,12 @@ namespace Ralveto.Drivers.Grabbers.CameraExtensions
 			{
 				controller.ImageTransaction += myHandler;
 
-				video.StartVideo();
-
 				if (!wasCapturing)
 				{
 					controller.StartCapture();
 				}
+
+				video.StartVideo();
 			}
 			catch
 			{
@@ -178,12 +178,12 @@ namespace Ralveto.Drivers.Grabbers.CameraExtensions
 					};
 					controller.ImageTransaction += myHandler;
 
-					video.StartVideo();
-
 					if (!wasCapturing)
 					{
 						controller.StartCapture();
 					}
+
+					video.StartVideo();
 				}).ConfigureAwait(false);
 			}
 			catch (Exception)
