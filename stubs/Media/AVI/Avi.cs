@@ -70,7 +70,7 @@ namespace Ralveto.Media.AVI
             public AviFile File;
             public AVISTREAMINFO Info;
             public BITMAPINFOHEADER Format;
-            public int Length;
+            public List<long[]> Chunks = new List<long[]>();
         }
 
         private static readonly Dictionary<nint, object> handles = new Dictionary<nint, object>();
@@ -108,7 +108,8 @@ namespace Ralveto.Media.AVI
         }
 
         /// <summary>
-        /// Appends the samples as one chunk after the reserved headers; lStart is not used.
+        /// Appends the samples as one chunk after the reserved headers, one sample a chunk; lStart
+        /// is not used.
         /// </summary>
         public static int AVIStreamWrite(nint pavi, int lStart, int lSamples, byte[] lpBuffer, int cbBuffer, int dwFlags, int plSampWritten, int plBytesWritten)
         {
@@ -116,17 +117,17 @@ namespace Ralveto.Media.AVI
             AviFile file = stream.File;
             lock (file)
             {
-                if (file.File.Length == 0)
-                    file.File.Write(new byte[HeaderLength(file)], 0, HeaderLength(file));
+                ReserveHeaders(file);
                 int number = file.Streams.IndexOf(stream);
-                file.Index.Add(new long[] { number, dwFlags, file.File.Position, cbBuffer });
+                long[] entry = new long[] { number, dwFlags, file.File.Position, cbBuffer };
+                file.Index.Add(entry);
+                stream.Chunks.Add(entry);
                 BinaryWriter writer = new BinaryWriter(file.File);
                 writer.Write(Encoding.ASCII.GetBytes(number.ToString("00") + "db"));
                 writer.Write(cbBuffer);
                 writer.Write(lpBuffer, 0, cbBuffer);
                 if (cbBuffer % 2 == 1)
                     writer.Write((byte)0);
-                stream.Length += lSamples;
             }
             return 0;
         }
@@ -140,8 +141,7 @@ namespace Ralveto.Media.AVI
             AviFile file = stream.File;
             lock (file)
             {
-                int number = file.Streams.IndexOf(stream);
-                long[] entry = file.Index.FindAll(e => e[0] == number)[lStart];
+                long[] entry = stream.Chunks[lStart];
                 long end = file.File.Position;
                 file.File.Position = entry[2] + 8;
                 file.File.Read(lpBuffer, 0, Math.Min(cbBuffer, (int)entry[3]));
@@ -167,9 +167,7 @@ namespace Ralveto.Media.AVI
                 handles.Remove(pfile);
             lock (file)
             {
-                int headerLength = HeaderLength(file);
-                if (file.File.Length == 0)
-                    file.File.Write(new byte[headerLength], 0, headerLength);
+                int headerLength = ReserveHeaders(file);
                 long moviEnd = file.File.Position;
                 BinaryWriter writer = new BinaryWriter(file.File);
                 writer.Write(Encoding.ASCII.GetBytes("idx1"));
@@ -191,7 +189,7 @@ namespace Ralveto.Media.AVI
                 writer.Write(0);
                 writer.Write(0);
                 writer.Write(AVIF_HASINDEX);
-                writer.Write(first.Length);
+                writer.Write(first.Chunks.Count);
                 writer.Write(0);
                 writer.Write(file.Streams.Count);
                 writer.Write(first.Info.dwSuggestedBufferSize);
@@ -208,7 +206,7 @@ namespace Ralveto.Media.AVI
                     writer.Write(stream.Info.dwScale);
                     writer.Write(stream.Info.dwRate);
                     writer.Write(0);
-                    writer.Write(stream.Length);
+                    writer.Write(stream.Chunks.Count);
                     writer.Write(stream.Info.dwSuggestedBufferSize);
                     writer.Write(-1);
                     writer.Write(0);
@@ -241,6 +239,17 @@ namespace Ralveto.Media.AVI
         private static int HeaderLength(AviFile file)
         {
             return 12 + 12 + 64 + file.Streams.Count * (12 + 64 + 48) + 12;
+        }
+
+        /// <summary>
+        /// Leaves room for the headers before the first chunk; returns their length.
+        /// </summary>
+        private static int ReserveHeaders(AviFile file)
+        {
+            int headerLength = HeaderLength(file);
+            if (file.File.Length == 0)
+                file.File.Write(new byte[headerLength], 0, headerLength);
+            return headerLength;
         }
 
         private static void WriteFourCC(BinaryWriter writer, string id, int size, string type)
