@@ -47,7 +47,7 @@ namespace Ralveto.Media
 						pixelData[i + 1] = temp;
 					}
 
-			if (pixelData.Sum(x => (int)x) == 0)
+			if (pixelData.Sum(x => (long)x) == 0)
 				return null;
 
 			return pixelData;
@@ -144,7 +144,7 @@ namespace Ralveto.Media
 				case 11: factor = 8; break;
 				case 12: factor = 16; break;
 				case 13: factor = 32; break;
-				case 16: factor = 255; break;
+				case 16: factor = 256; break;
 				case 8:
 				default:
 					factor = 1;

@@ -1,10 +1,12 @@
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Threading;
 using Ralveto.Drivers.Grabbers.CameraExtensions;
 using Ralveto.Drivers.Grabbers.Common;
 using Ralveto.Media.AVI;
 using Ralveto.Media.AwVideo;
+using Ralveto.Media.Exceptions;
 using Xunit;
 
 namespace Ralveto.Media.Tests
@@ -65,6 +67,9 @@ namespace Ralveto.Media.Tests
 			List<byte[]> sent = Files.Collect(camera, 0);
 			string file = Files.Temp(".avi");
 			AviVideoNanEyeUSB2 video = new AviVideoNanEyeUSB2(file, camera, 0, 25);
+			// Neither a recorder that never started nor one whose file cannot be made keeps the camera's frames.
+			new AviVideoNanEyeUSB2(file, camera, 0, 25).Dispose();
+			Assert.Throws<VideoRecorderException>(new AviVideoNanEyeUSB2(Path.Combine(file, "video.avi"), camera, 0, 25).StartVideo);
 
 			video.StartVideo();
 			camera.StartCapture();

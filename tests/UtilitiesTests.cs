@@ -1,3 +1,4 @@
+using System.Linq;
 using Ralveto.Drivers.Grabbers.Events;
 using Xunit;
 
@@ -36,6 +37,8 @@ namespace Ralveto.Media.Tests
 		{
 			Assert.Null(Utilities.FrameVerifier(new ImageReceivedEventArgs(0, 0, new byte[4], 10, 2, 1)));
 			Assert.Equal(new byte[] { 0, 1, 0, 0 }, Utilities.FrameVerifier(new ImageReceivedEventArgs(0, 0, new byte[] { 0, 1, 0, 0 }, 10, 2, 1)));
+			byte[] bright = Enumerable.Repeat((byte)255, 3000 * 2000 * 2).ToArray();
+			Assert.Same(bright, Utilities.FrameVerifier(new ImageReceivedEventArgs(0, 0, bright, 16, 3000, 2000)));
 		}
 	}
 }

@@ -51,11 +51,13 @@ namespace Ralveto.Media.AVI
         }
 
         /// <summary>
-        /// This only drops the references and does not close the manager. EndRecording must run
-        /// first for the file to be closed.
+        /// Ends a recording that EndRecording has not, so the file is closed, then drops the
+        /// references.
         /// </summary>
         public override void Dispose()
         {
+            if (aviManager != null)
+                EndRecording();
             aviManager = null;
             aviStream = null;
         }

@@ -77,14 +77,19 @@ namespace Ralveto.Media.AVI
                 {
                     // A closed handle means the rate is already known, and WaitOne on a closed
                     // handle would throw. provider_SetupAvifile does not take locker, so it can
-                    // release this wait while the lock is held.
+                    // release this wait while the lock is held; it only sets the handle, and this
+                    // method closes it.
                     if(!waitHandle.SafeWaitHandle.IsClosed)
+                    {
                         waitHandle.WaitOne();
+                        waitHandle.Close();
+                    }
 
-                    // The file must be created with the final rate before either recorder starts.
+                    // The file must be created with the final rate before either recorder starts,
+                    // so a file that cannot be created leaves no frame handler subscribed.
                     InitializeAvi(framerate);
-                    base.StartVideo();
                     avi.StartVideo();
+                    base.StartVideo();
                 } 
                 catch(Exception ex)
                 {
@@ -118,7 +123,9 @@ namespace Ralveto.Media.AVI
 
         public override void Dispose()
         {
-            avi.Dispose();
+            Provider.ImageTransaction -= provider_SetupAvifile;
+            waitHandle.Close();
+            avi?.Dispose();
         }
 
         #endregion
@@ -159,6 +166,7 @@ namespace Ralveto.Media.AVI
                 catch (Exception ex)
                 {
                     // A failed frame ends the whole recording before the error is passed on.
+                    entered = false;
                     EndRecording();
                     throw new VideoRecorderException("Error adding frame.", ex);
                 }
@@ -245,10 +253,9 @@ namespace Ralveto.Media.AVI
                 throw new VideoRecorderException("Error estimating framerate.", ex);
             }
 
+            // Set releases StartVideo, waiting now or called later; StartVideo then closes the
+            // handle so that later calls do not wait.
             waitHandle.Set();
-            // Set releases a waiting StartVideo. Closing the handle tells later StartVideo calls
-            // not to wait.
-            waitHandle.Close();
         }
 
         private void InitializeAvi(double framerate)

@@ -23,8 +23,14 @@ namespace Ralveto.Media.AwVideo
 			
 			AwVideo = awvideo;
 			StartVideo();
-			ConvertVideo();
-			EndRecording();
+			try
+			{
+				ConvertVideo();
+			}
+			finally
+			{
+				EndRecording();
+			}
 		}
 		public void StartVideo()
 		{

@@ -61,6 +61,7 @@ namespace Ralveto.Drivers.Grabbers.CameraExtensions
 			}
 			catch
 			{
+				controller.ImageTransaction -= myHandler;
 				throw;
 			}
 		}
@@ -99,6 +100,11 @@ namespace Ralveto.Drivers.Grabbers.CameraExtensions
 			}
 			catch
 			{
+				controller.ImageTransaction -= myHandler;
+				if (!wasCapturing)
+				{
+					controller.StopCapture();
+				}
 				throw;
 			}
 		}
