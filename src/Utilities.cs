@@ -82,14 +82,14 @@ namespace Ralveto.Media
 		/// </summary>
 		public static byte[] ConvertRawToARGB(byte[] data, int bitsPerPixel)
 		{
-			int uintWideChar = (bitsPerPixel > 8 ? data.Length / 2 : data.Length);
-			byte[] rgbaData = new byte[uintWideChar * 4];
+			int pixelCount = (bitsPerPixel > 8 ? data.Length / 2 : data.Length);
+			byte[] rgbaData = new byte[pixelCount * 4];
 			int factor = GetDivideFactor(bitsPerPixel);
 			int dataIndex = 0;
 			int rgbaDataIndex = 0;
 			int dataIndexUint16 = 0;
 
-			while (dataIndex < uintWideChar)
+			while (dataIndex < pixelCount)
 			{
 				//number might be above 255
 				int tempPixel = ((int)((bitsPerPixel > 8) ? ((uint)(data[dataIndexUint16]) << 8 | data[dataIndexUint16 + 1]) : data[dataIndex]) / factor);

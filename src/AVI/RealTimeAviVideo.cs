@@ -20,7 +20,7 @@ namespace Ralveto.Media.AVI
 
         private AviVideo avi;
         
-        private Stopwatch s1 = new Stopwatch();
+        private Stopwatch estimationStopwatch = new Stopwatch();
         private AutoResetEvent waitHandle = new AutoResetEvent(false);
         /// <summary>
         /// Length of the window during which frames are counted to estimate the rate.
@@ -37,7 +37,7 @@ namespace Ralveto.Media.AVI
         private bool entered = false;
         #endregion
 
-        #region Contructors
+        #region Constructors
 
         /// <summary>
         /// With no rate given, frames are counted first and StartVideo blocks until the estimate
@@ -197,7 +197,7 @@ namespace Ralveto.Media.AVI
         {
             // Start has no effect on a running stopwatch, so the window opens at the first frame
             // from any sensor.
-            s1.Start();
+            estimationStopwatch.Start();
             if (e.SensorID != SensorId)
             {
                 return;
@@ -210,13 +210,13 @@ namespace Ralveto.Media.AVI
 
             // Only frames from this sensor inside the window are counted. The frame that closes
             // the window is not counted.
-            if (s1.ElapsedMilliseconds < msTimeforFPSEstimation)
+            if (estimationStopwatch.ElapsedMilliseconds < msTimeforFPSEstimation)
             {
                 imagecounter++;
                 return;
             }
 
-            s1.Stop();
+            estimationStopwatch.Stop();
 
             // Unsubscribing makes the estimate run only once.
             Provider.ImageTransaction -= provider_SetupAvifile;
@@ -232,7 +232,7 @@ namespace Ralveto.Media.AVI
             {
                 // This runs after SetupAvi has read the elapsed time and the count, so the reset
                 // cannot affect the estimate.
-                s1.Reset();
+                estimationStopwatch.Reset();
                 imagecounter = 0;
             }            
         }
@@ -275,7 +275,7 @@ namespace Ralveto.Media.AVI
         {
             // The stopwatch is already stopped, so the elapsed time is fixed. For example, 90
             // frames in 3010 ms gives about 29.90 FPS.
-            double frameRate = imagecounter / (s1.ElapsedMilliseconds / 1000f);
+            double frameRate = imagecounter / (estimationStopwatch.ElapsedMilliseconds / 1000f);
             OnNewMessage($"Automatically detected {frameRate:0.00} FPS.");
             return frameRate;
 

@@ -9,7 +9,7 @@ namespace Ralveto.Media.AwVideo
 	/// </summary>
 	public class AwVideoReader
 	{
-		private Stream bs;
+		private Stream stream;
 
 		/// <summary>
 		/// numFrames stays -1 when the header is not read, which makes GetImage reject every frame
@@ -85,13 +85,13 @@ namespace Ralveto.Media.AwVideo
 
 				name = Path.GetFileNameWithoutExtension(fileName);
 
-				bs = new BufferedStream(File.Open(fileName, FileMode.Open));
+				stream = new BufferedStream(File.Open(fileName, FileMode.Open));
 
 				int currentPos = 0;
 
 				byte[] bytesBuffer = new byte[4];
 
-				bs.Read(bytesBuffer, 0, 4);
+				stream.Read(bytesBuffer, 0, 4);
 				Array.Reverse(bytesBuffer);
 				currentPos += 4;
 
@@ -108,25 +108,25 @@ namespace Ralveto.Media.AwVideo
 				}
 
 				// Frames
-				bs.Read(bytesBuffer, 0, 4);
+				stream.Read(bytesBuffer, 0, 4);
 				Array.Reverse(bytesBuffer);
 				currentPos += 4;
 				numFrames = System.BitConverter.ToInt32(bytesBuffer, 0);
 				// Width
-				bs.Read(bytesBuffer, 0, 4);
+				stream.Read(bytesBuffer, 0, 4);
 				Array.Reverse(bytesBuffer);
 				currentPos += 4;
 				width = System.BitConverter.ToInt32(bytesBuffer, 0);
 
 				// Height
-				bs.Read(bytesBuffer, 0, 4);
+				stream.Read(bytesBuffer, 0, 4);
 				Array.Reverse(bytesBuffer);
 				currentPos += 4;
 				height = System.BitConverter.ToInt32(bytesBuffer, 0);
 
 				if (magic == 0xa2e0ce80)
 				{
-					bs.Read(bytesBuffer, 0, 4);
+					stream.Read(bytesBuffer, 0, 4);
 					Array.Reverse(bytesBuffer);
 					currentPos += 4;
 					//bits
@@ -141,7 +141,7 @@ namespace Ralveto.Media.AwVideo
 					long sampleBytes = (long)width * height * 2;
 					for (long i = 0; i < sampleBytes; i += 2)
 					{
-						if (bs.Read(data, 0, 2) < 2)
+						if (stream.Read(data, 0, 2) < 2)
 							break;
 						Array.Reverse(data);
 
@@ -178,7 +178,7 @@ namespace Ralveto.Media.AwVideo
 		/// <returns>A frame, or null if no frame was found</returns>
 		public Imaging.PGMImage GetImage(long frameId)
 		{
-			if (bs == null)
+			if (stream == null)
 				return null;
 
 			long frameSize = (long)Width * Height * numBytes;
@@ -195,14 +195,14 @@ namespace Ralveto.Media.AwVideo
 			if (currentFrame + frameSize > Size + startOffset)
 				return null;
 
-			if (currentFrame + frameSize > bs.Length)
+			if (currentFrame + frameSize > stream.Length)
 				return null;
 
-			if (bs.Position != currentFrame)
-				bs.Seek(currentFrame, SeekOrigin.Begin);
+			if (stream.Position != currentFrame)
+				stream.Seek(currentFrame, SeekOrigin.Begin);
 
 			byte[] fullImage = new byte[frameSize];
-			bs.Read(fullImage, 0, (int)frameSize);
+			stream.Read(fullImage, 0, (int)frameSize);
 
 
 
@@ -215,8 +215,8 @@ namespace Ralveto.Media.AwVideo
 		/// </summary>
 		public void Close()
 		{
-			if (bs != null)
-				bs.Close();
+			if (stream != null)
+				stream.Close();
 		}
 	}
 }

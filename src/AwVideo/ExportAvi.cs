@@ -11,7 +11,7 @@ namespace Ralveto.Media.AwVideo
 	public class ExportAvi
 	{
 		private AVI.AviVideo aviVideo;
-		private AwVideoReader AwVideo;
+		private AwVideoReader awVideo;
 		public ExportAvi(AwVideoReader awvideo, double fps)
 		{
 			// GetImage returns null for an empty or unreadable source, so this line throws in that
@@ -21,7 +21,7 @@ namespace Ralveto.Media.AwVideo
 				awvideo.GetImage(0).Height,
 				fps);
 			
-			AwVideo = awvideo;
+			awVideo = awvideo;
 			StartVideo();
 			try
 			{
@@ -43,9 +43,9 @@ namespace Ralveto.Media.AwVideo
 
 		private void ConvertVideo()
 		{
-			for (int i = 0; i < AwVideo.NumFrames; ++i)
+			for (int i = 0; i < awVideo.NumFrames; ++i)
 			{
-				PGMImage image = AwVideo.GetImage(i);
+				PGMImage image = awVideo.GetImage(i);
 				aviVideo.AddFrame(Utilities.ConvertRawToARGB(image.RawData, image.BitsPerPixel));
 			}
 		}

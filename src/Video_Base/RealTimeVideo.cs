@@ -21,8 +21,8 @@ namespace Ralveto.Media.Video_Base
 		/// <summary>
 		/// Passes sensor 0 as the sensor id.
 		/// </summary>
-		protected RealTimeVideo(string fileName, ICameraDataProvider _provider, bool continuousRecording = true)
-			: this(fileName, _provider, 0, continuousRecording)
+		protected RealTimeVideo(string fileName, ICameraDataProvider provider, bool continuousRecording = true)
+			: this(fileName, provider, 0, continuousRecording)
 		{
 
 		}
@@ -42,7 +42,7 @@ namespace Ralveto.Media.Video_Base
 				Provider.ImageTransaction += provider_ImageTransaction;
 
 			// Elapsed time feeds the calculated FPS trace and TimeStampInterval.
-			s1.Start();
+			stopwatch.Start();
 
 			OnNewMessage("Video recording started.");
 		}
@@ -57,9 +57,9 @@ namespace Ralveto.Media.Video_Base
 			else
 				Provider.ImageTransaction -= provider_ImageTransaction;
 
-			s1.Stop();
+			stopwatch.Stop();
 
-			TimeSpan ts = TimeSpan.FromMilliseconds(s1.ElapsedMilliseconds);
+			TimeSpan ts = TimeSpan.FromMilliseconds(stopwatch.ElapsedMilliseconds);
 
 			Trace.TraceInformation("Total time: " + String.Format("{0:D2}h:{1:D2}m:{2:D2}s:{3:D3}ms",
 			ts.Hours, ts.Minutes, ts.Seconds, ts.Milliseconds));
@@ -67,7 +67,7 @@ namespace Ralveto.Media.Video_Base
 			Trace.TraceInformation("Total Video frames: " + TotalFrameCount, "debug");
 			// Example: 300 frames over 10000 ms gives 30.00 fps; zero elapsed time produces
 			// infinity or NaN.
-			Trace.TraceInformation("Video Calculated FPS: " + (TotalFrameCount / (s1.ElapsedMilliseconds / ((float)1000))).ToString("0.00"), "Debug");
+			Trace.TraceInformation("Video Calculated FPS: " + (TotalFrameCount / (stopwatch.ElapsedMilliseconds / ((float)1000))).ToString("0.00"), "Debug");
 			Trace.TraceInformation("Video FPS: " + framerate.ToString("0.00"), "Debug");
 
 			OnNewMessage("Video recording finished.");
@@ -76,10 +76,10 @@ namespace Ralveto.Media.Video_Base
 		protected abstract void provider_ImageTransaction(object sender, Drivers.Grabbers.Events.ImageReceivedEventArgs e);
 		protected abstract void provider_ImageProcessed(object sender, Drivers.Grabbers.Events.ImageProcessedEventArgs e);
 
-		private Stopwatch s1 = new Stopwatch();
+		private Stopwatch stopwatch = new Stopwatch();
 		protected double framerate;
 		protected ICameraDataProvider Provider { get; }
-		protected double TimeStampInterval { get { return s1.ElapsedMilliseconds; } }
+		protected double TimeStampInterval { get { return stopwatch.ElapsedMilliseconds; } }
 
 	}
 }

@@ -26,17 +26,17 @@ namespace Ralveto.Drivers.Grabbers.CameraExtensions
 			// Captured before starting so that stopping the recording only stops a capture that
 			// this method itself started.
 			var wasCapturing = controller.IsCapturing;
-			EventHandler<ImageReceivedEventArgs> myHandler = null;
+			EventHandler<ImageReceivedEventArgs> stopHandler = null;
 			// The handler removes itself, so it is declared first and assigned afterwards to let
 			// the lambda refer to it.
-			myHandler = (o, e) =>
+			stopHandler = (o, e) =>
 			{
 				// The lock keeps two frames arriving together from ending and disposing the same
 				// video twice.
 				lock (video)
 					if (stopRecording.IsCancellationRequested)
 					{
-						controller.ImageTransaction -= myHandler;
+						controller.ImageTransaction -= stopHandler;
 						video.EndRecording();
 						video.Dispose();
 
@@ -50,7 +50,7 @@ namespace Ralveto.Drivers.Grabbers.CameraExtensions
 			{
 				// Subscribed before capture starts so the first frame after cancellation is not
 				// missed.
-				controller.ImageTransaction += myHandler;
+				controller.ImageTransaction += stopHandler;
 
 				video.StartVideo();
 
@@ -61,7 +61,7 @@ namespace Ralveto.Drivers.Grabbers.CameraExtensions
 			}
 			catch
 			{
-				controller.ImageTransaction -= myHandler;
+				controller.ImageTransaction -= stopHandler;
 				throw;
 			}
 		}
@@ -70,13 +70,13 @@ namespace Ralveto.Drivers.Grabbers.CameraExtensions
 			var video = new RealTimeAviVideo(filename, controller, senId);
 
 			var wasCapturing = controller.IsCapturing;
-			EventHandler<ImageReceivedEventArgs> myHandler = null;
-			myHandler = (o, e) =>
+			EventHandler<ImageReceivedEventArgs> stopHandler = null;
+			stopHandler = (o, e) =>
 			{
 				lock (video)
 					if (stopRecording.IsCancellationRequested)
 					{
-						controller.ImageTransaction -= myHandler;
+						controller.ImageTransaction -= stopHandler;
 						video.EndRecording();
 						video.Dispose();
 
@@ -89,7 +89,7 @@ namespace Ralveto.Drivers.Grabbers.CameraExtensions
 			};
 			try
 			{
-				controller.ImageTransaction += myHandler;
+				controller.ImageTransaction += stopHandler;
 
 				if (!wasCapturing)
 				{
@@ -100,7 +100,7 @@ namespace Ralveto.Drivers.Grabbers.CameraExtensions
 			}
 			catch
 			{
-				controller.ImageTransaction -= myHandler;
+				controller.ImageTransaction -= stopHandler;
 				if (!wasCapturing)
 				{
 					controller.StopCapture();
@@ -124,13 +124,13 @@ namespace Ralveto.Drivers.Grabbers.CameraExtensions
 					var video = new AwRawVideo(filename, controller, senId);
 
 					var wasCapturing = controller.IsCapturing;
-					EventHandler<ImageReceivedEventArgs> myHandler = null;
-					myHandler = (o, e) =>
+					EventHandler<ImageReceivedEventArgs> stopHandler = null;
+					stopHandler = (o, e) =>
 					{
 						lock (video)
 							if (stopRecording.IsCancellationRequested)
 							{
-								controller.ImageTransaction -= myHandler;
+								controller.ImageTransaction -= stopHandler;
 								video.EndRecording();
 								video.Dispose();
 
@@ -140,7 +140,7 @@ namespace Ralveto.Drivers.Grabbers.CameraExtensions
 								}
 							}
 					};
-					controller.ImageTransaction += myHandler;
+					controller.ImageTransaction += stopHandler;
 
 					video.StartVideo();
 
@@ -165,13 +165,13 @@ namespace Ralveto.Drivers.Grabbers.CameraExtensions
 					var video = new RealTimeAviVideo(filename, controller, senId);
 
 					var wasCapturing = controller.IsCapturing;
-					EventHandler<ImageReceivedEventArgs> myHandler = null;
-					myHandler = (o, e) =>
+					EventHandler<ImageReceivedEventArgs> stopHandler = null;
+					stopHandler = (o, e) =>
 					{
 						lock (video)
 							if (stopRecording.IsCancellationRequested)
 							{
-								controller.ImageTransaction -= myHandler;
+								controller.ImageTransaction -= stopHandler;
 								video.EndRecording();
 								video.Dispose();
 
@@ -182,7 +182,7 @@ namespace Ralveto.Drivers.Grabbers.CameraExtensions
 							}
 
 					};
-					controller.ImageTransaction += myHandler;
+					controller.ImageTransaction += stopHandler;
 
 					if (!wasCapturing)
 					{
