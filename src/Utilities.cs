@@ -32,9 +32,7 @@ namespace Ralveto.Media
 		/// </summary>
 		public static byte[] FrameVerifier(ImageReceivedEventArgs e)
 		{
-			int multi = e.BitsPerPixel > 8 ? 2 : 1;
-			byte[] pixelData = new byte[e.Width * e.Height * multi];
-			pixelData = e.PixelData;
+			byte[] pixelData = e.PixelData;
 
 			// More than one byte per pixel means 16-bit samples; they are swapped to little-endian
 			// order only on big-endian machines.
@@ -92,7 +90,7 @@ namespace Ralveto.Media
 			while (dataIndex < pixelCount)
 			{
 				//number might be above 255
-				int tempPixel = ((int)((bitsPerPixel > 8) ? ((uint)(data[dataIndexUint16]) << 8 | data[dataIndexUint16 + 1]) : data[dataIndex]) / factor);
+				int tempPixel = (bitsPerPixel > 8 ? data[dataIndexUint16] << 8 | data[dataIndexUint16 + 1] : data[dataIndex]) / factor;
 				if (tempPixel > 255)
 					tempPixel = 255;
 

@@ -66,19 +66,6 @@ namespace Ralveto.Media.AVI
         {
             aviManager = new AviManager(FileName, false);
 
-            Avi.AVICOMPRESSOPTIONS Opts = new Avi.AVICOMPRESSOPTIONS();
-            Opts.fccType = (uint)Avi.mmioStringToFOURCC("vids", 0);
-            Opts.fccHandler = (uint)Avi.mmioStringToFOURCC("MSVC", 0);
-            Opts.dwKeyFrameEvery = 0;
-            Opts.dwQuality = 10000;
-            Opts.dwFlags = 8;
-            Opts.dwBytesPerSecond = 0;
-            Opts.lpFormat = new IntPtr(0); ;
-            Opts.cbFormat = 0;
-            Opts.lpParms = new IntPtr(0); ;
-            Opts.cbParms = 0;
-            Opts.dwInterleaveEvery = 0;
-
             if (frameRate <= 0)
             {
                 EndRecording();
@@ -86,7 +73,7 @@ namespace Ralveto.Media.AVI
             }
 
             // Each frame takes four bytes per pixel. For example, 640 x 480 gives 1,228,800 bytes.
-            aviStream = aviManager.AddVideoStream(false, (double)frameRate, (Width * Height * 4), Width, Height, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
+            aviStream = aviManager.AddVideoStream(false, frameRate, Width * Height * 4, Width, Height, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
         }
 
         public override void EndRecording()

@@ -153,7 +153,7 @@ namespace Ralveto.Media.AVI
 
                         }
 
-                        byte[] data = Utilities.ConvertRawToARGB(e.PixelData, (int)e.BitsPerPixel);
+                        byte[] data = Utilities.ConvertRawToARGB(e.PixelData, e.BitsPerPixel);
 
                         AddFrame(data);
                         avi.AddFrame(data);
@@ -183,7 +183,7 @@ namespace Ralveto.Media.AVI
 
                     AddFrame(data);
                     avi.AddFrame(data);
-                    totaltime = (uint)DateTime.UtcNow.Ticks - initialtime; ;
+                    totaltime = (uint)DateTime.UtcNow.Ticks - initialtime;
                 }
                 catch (Exception ex)
                 {

@@ -57,7 +57,7 @@ namespace Ralveto.Media.AwVideo
 			get
 			{
 				// Expected pixel data length without the header; used to bound frame reads.
-				return Convert.ToInt64(Convert.ToInt64(this.width) * this.height * this.numBytes * this.NumFrames);
+				return Convert.ToInt64(this.width) * this.height * this.numBytes * this.NumFrames;
 			}
 		}
 		private int startOffset;

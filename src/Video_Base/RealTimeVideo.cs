@@ -31,7 +31,7 @@ namespace Ralveto.Media.Video_Base
 		/// </summary>
 		public override void StartVideo()
 		{
-			if (Provider == null || Provider == null)
+			if (Provider == null)
 				throw new VideoRecorderException("Invalid Provider.");
 
 			// Processed images are preferred when the provider supplies them; raw frames are used
@@ -67,7 +67,7 @@ namespace Ralveto.Media.Video_Base
 			Trace.TraceInformation("Total Video frames: " + TotalFrameCount, "debug");
 			// Example: 300 frames over 10000 ms gives 30.00 fps; zero elapsed time produces
 			// infinity or NaN.
-			Trace.TraceInformation("Video Calculated FPS: " + (TotalFrameCount / (stopwatch.ElapsedMilliseconds / ((float)1000))).ToString("0.00"), "Debug");
+			Trace.TraceInformation("Video Calculated FPS: " + (TotalFrameCount / (stopwatch.ElapsedMilliseconds / 1000f)).ToString("0.00"), "Debug");
 			Trace.TraceInformation("Video FPS: " + framerate.ToString("0.00"), "Debug");
 
 			OnNewMessage("Video recording finished.");

@@ -19,21 +19,6 @@ namespace Ralveto.Media.AVI
         public const int AVIF_HASINDEX = 0x10;
         public const int AVIERR_FILEOPEN = unchecked((int)0x80044069);
 
-        public struct AVICOMPRESSOPTIONS
-        {
-            public uint fccType;
-            public uint fccHandler;
-            public uint dwKeyFrameEvery;
-            public uint dwQuality;
-            public uint dwBytesPerSecond;
-            public uint dwFlags;
-            public IntPtr lpFormat;
-            public uint cbFormat;
-            public IntPtr lpParms;
-            public uint cbParms;
-            public uint dwInterleaveEvery;
-        }
-
         public struct AVISTREAMINFO
         {
             public int fccType;
